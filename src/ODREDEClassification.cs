@@ -1736,15 +1736,13 @@ namespace OneDriveClassifier
                                                             string resultingClassificationType = "";
                                                             string complianceList = "";
 
-                                                            // This single PatternElement instance is created
-                                                            // once, before the loop. The same object is filled
-                                                            // for every pattern and added to the map under each
-                                                            // new name.
-                                                            PatternElement tempResult = new PatternElement();
+                                                            // Each remaining pattern gets its own PatternElement
+                                                            // in the map.
                                                             foreach (var sspddc in patternSPDDCList)
                                                             {
                                                                 if (!string.IsNullOrEmpty(sspddc.Name))
                                                                 {
+                                                                    PatternElement tempResult = new PatternElement();
                                                                     tempResult.RiskLevel = sspddc.RiskLevel;
                                                                     tempResult.Confidence = sspddc.Confidence;
                                                                     tempResult.count = sspddc.Count;

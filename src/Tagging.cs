@@ -640,9 +640,6 @@ namespace OneDriveClassifier
             string strfinalTags = string.Empty;
             Dictionary<string, PatternElement> mapPatternCollection = new Dictionary<string, PatternElement>();
             PatternElement objPatternElementSP;
-            // One PatternElement instance is reused for every pattern and stored by reference, so
-            // all dictionary entries end up with the values of the last pattern read.
-            objPatternElementSP = new PatternElement();
             try
             {
                 if (listTagString != null)
@@ -672,6 +669,7 @@ namespace OneDriveClassifier
                                     {
                                         if (!string.IsNullOrEmpty(patternItemobj.Name))
                                         {
+                                            objPatternElementSP = new PatternElement();
                                             objPatternElementSP.RiskLevel = patternItemobj.RiskLevel;
 
                                             objPatternElementSP.Confidence = patternItemobj.Confidence;
@@ -694,7 +692,7 @@ namespace OneDriveClassifier
                         }
                         if (mapPatternCollection.Count != 0)
                         {
-                            strfinalTags = GetSerializeString(mapPatternCollection);
+                            strfinalTags = GetSerializeString(mapPatternCollection, bForDB);
                         }
                         return strfinalTags;
                     }

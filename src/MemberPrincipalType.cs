@@ -1,0 +1,8 @@
+namespace OneDriveClassifier
+{
+    public enum MemberPrincipalType
+    {
+        User,
+        Group
+    }
+}

@@ -1,0 +1,9 @@
+namespace OneDriveClassifier
+{
+    public enum SPSecurableObjectTypes
+    {
+        Web,
+        List,
+        ListItem
+    }
+}
