@@ -1,6 +1,6 @@
 // Stand-in for the SharePoint client library (Microsoft.SharePoint.Client): only the members this
 // project calls. Requests are queued as in the real library and run by ExecuteQuery against the
-// plain site store in SiteStore.cs instead of a SharePoint server.
+// plain site store in Store.cs instead of a SharePoint server.
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,5 +1,5 @@
 // Stand-in for the SharePoint client library: sites, webs, lists, items, fields and files, each a
-// proxy whose data comes from the plain site store (SiteStore.cs). Only the members this project
+// proxy whose data comes from the plain site store (Store.cs). Only the members this project
 // calls are here.
 using System;
 using System.Collections;
