@@ -187,7 +187,7 @@ namespace Microsoft.SharePoint.Client
             {
                 if (changes.TryGetValue(fieldName, out object value)) return value;
                 if (fieldName == "ID") return I.Id;
-                if (!BuiltIn.Contains(fieldName) && !list.HasField(fieldName))
+                if (!IsField(fieldName))
                     throw new ArgumentException("Column '" + fieldName + "' does not exist. It may have been deleted by another user.");
                 string text = I.Text(fieldName);
                 if (text == null) return null;
@@ -197,6 +197,8 @@ namespace Microsoft.SharePoint.Client
             }
             set { changes[fieldName] = value; }
         }
+
+        private bool IsField(string name) { return BuiltIn.Contains(name) || list.HasField(name); }
 
         /// <summary>Writes the set values and stamps Modified and Editor as a user edit, unless they were set.</summary>
         public void Update() { Send(true); }
@@ -211,7 +213,7 @@ namespace Microsoft.SharePoint.Client
             Context.Enqueue(() =>
             {
                 foreach (string name in values.Keys)
-                    if (!BuiltIn.Contains(name) && !list.HasField(name))
+                    if (!IsField(name))
                         throw new InvalidOperationException("Column '" + name + "' does not exist. It may have been deleted by another user.");
                 if (userEdit && !values.ContainsKey("Modified")) values["Modified"] = DateTime.Now;
                 if (userEdit && !values.ContainsKey("Editor")) values["Editor"] = new FieldUserValue { LookupValue = Context.UserName };
