@@ -116,7 +116,7 @@ namespace OneDriveClassifier
                     // before Update, so the item keeps the values passed in by the caller and not
                     // those of the tagging account.
                     listItem["Modified"] = objModifyDetails.ByTime;
-                    listItem.FieldValues["Editor"] = objModifyDetails.ByName;
+                    listItem["Editor"] = objModifyDetails.ByName;
                     listItem["LSTag1"] = strtagString;
                     listItem["LSTag2"] = "*" + strProfileCheckSum + ";";
                     listItem["LSTag3"] = "*" + strCurrentTime + ";";

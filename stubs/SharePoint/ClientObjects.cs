@@ -227,16 +227,20 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    /// <summary>An item's field values by name, read and set through the item itself.</summary>
+    /// <summary>
+    /// An item's field values by name, read through the item itself. A value written here stays on
+    /// the client, as in the client library: Update and SystemUpdate send only the item's own values.
+    /// </summary>
     public class FieldValueDictionary
     {
         private readonly ListItem item;
+        private readonly Dictionary<string, object> local = new Dictionary<string, object>();
         internal FieldValueDictionary(ListItem item) { this.item = item; }
 
         public object this[string fieldName]
         {
-            get { return item[fieldName]; }
-            set { item[fieldName] = value; }
+            get { return local.TryGetValue(fieldName, out object value) ? value : item[fieldName]; }
+            set { local[fieldName] = value; }
         }
     }
 
