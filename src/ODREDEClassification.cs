@@ -1697,15 +1697,12 @@ namespace OneDriveClassifier
                                                             // than once in the existing tag contributes only on
                                                             // its first occurrence.
                                                             var tempResultMap = new Dictionary<string, PatternElement>();
-                                                            var xRoot = new XmlRootAttribute();
                                                             gSharePointTag_PS = gSharePointTag_PS.Replace("\n", ""); gSharePointTag_PS = gSharePointTag_PS.Replace("\r", "");
-                                                            xRoot.ElementName = "ps";
-                                                            xRoot.IsNullable = true;
                                                             List<PatternSPDDC> patternSPDDCList = new List<PatternSPDDC>();
-                                                            // The root element name is set to "ps" so the stored
-                                                            // pattern-set XML deserializes into PatternSPDDCSet.
-                                                            // Line breaks are removed beforehand.
-                                                            var serializer1 = new XmlSerializer(typeof(PatternSPDDCSet), xRoot);
+                                                            // The shared "ps" reader deserializes the stored
+                                                            // pattern-set XML into PatternSPDDCSet. Line breaks
+                                                            // are removed beforehand.
+                                                            var serializer1 = Tagging.PatternSetSerializer;
                                                             var reader1 = new StringReader(gSharePointTag_PS);
                                                             using (reader1)
                                                             {

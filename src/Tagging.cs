@@ -19,6 +19,11 @@ namespace OneDriveClassifier
         private bool disposed = false;
         private Component component = new Component();
         /// <summary>
+        /// Reads a "ps" pattern set. XmlSerializer(Type, XmlRootAttribute) builds a new assembly on
+        /// every call and never unloads it, so this reader is made once and shared.
+        /// </summary>
+        internal static readonly XmlSerializer PatternSetSerializer = new XmlSerializer(typeof(PatternSPDDCSet), new XmlRootAttribute { ElementName = "ps", IsNullable = true });
+        /// <summary>
         /// Writes one file's pattern tags (LSTag1), profile checksum (LSTag2), scan time (LSTag3)
         /// and compliance tags (LSTag4). It returns false and logs the error when any server call
         /// throws. The time comes from objModifyDetails.ByTime, not from the clock.
@@ -658,10 +663,7 @@ namespace OneDriveClassifier
                                 PatternSPDDCSet objPatternSet = null;
                                 // Each tag must be XML with root element "ps", so a tag stored in
                                 // SharePoint form must go through GeDDTag first.
-                                var xRoot = new XmlRootAttribute();
-                                xRoot.ElementName = "ps";
-                                xRoot.IsNullable = true;
-                                XmlSerializer deserializer = new XmlSerializer(typeof(PatternSPDDCSet), xRoot);
+                                XmlSerializer deserializer = PatternSetSerializer;
                                 using (StringReader reader = new StringReader(tag))
                                 {
                                     objPatternSet = (PatternSPDDCSet)deserializer.Deserialize(reader);

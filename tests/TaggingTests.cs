@@ -136,6 +136,10 @@ namespace OneDriveClassifier.Tests
             Assert.Equal(second, tagging.GetTagString(new List<string> { second }));
             Assert.Equal("", tagging.GetTagString(null));
             Assert.Equal("", tagging.GetTagString(new List<string> { "not xml", first }));
+            // Merging builds no new serializer assembly per call.
+            int assemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
+            tagging.GetTagString(sets);
+            Assert.Equal(assemblies, AppDomain.CurrentDomain.GetAssemblies().Length);
         }
 
         [Fact]
