@@ -324,8 +324,8 @@ namespace OneDriveClassifier
                     new SqlParameter("@SiteCollectionURL", siteURL),
                     new SqlParameter("@WebURL", WebURL),
                     new SqlParameter("@ListName", ListName),
-                    new SqlParameter("@ObjectType", ObjectName),
-                    new SqlParameter("@ObjectName", ""),
+                    new SqlParameter("@ObjectType", ObjectType),
+                    new SqlParameter("@ObjectName", ObjectName),
                     new SqlParameter("@ErrorMessage", ErrorMsg),
                     new SqlParameter("@ErrorTime", DDate),
                     new SqlParameter("@Criticality", Criticality));
@@ -423,9 +423,8 @@ namespace OneDriveClassifier
                                 {
                                     WriteErrorLog("ODReclassification", "Profile Found with site collection selected in it");
 
-                                    // The engine is created once per site collection. It is
-                                    // disposed only when processing of the group completes without
-                                    // an exception.
+                                    // The engine is created once per site collection and is
+                                    // disposed with the group's client context.
                                     DDEngine.DataDiscovery objDDClassifier = new DDEngine.DataDiscovery(profileDetail);
                                     if (pODReclassificationDetail.Count > 0)
                                     {
@@ -579,7 +578,7 @@ namespace OneDriveClassifier
                                                                         String sqlCommand = "DELETE FROM [tblOneDriveSensitiveData] WHERE AbsolutePath = @AbsolutePath";
                                                                         ExecuteCommand(sqlCommand, new SqlParameter("@AbsolutePath", tAbsolutePath));
                                                                         WriteErrorLog("ODReclassification", "List Item does not exist with the same name or id");
-                                                                        logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
+                                                                        logError(nProfileId, CentralAdminURL, "RCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
                                                                                 tListName, "", "", "Could not reclassify: Object could not be found", "Low");
 
                                                                         // A missing file has its database row deleted and an
@@ -619,7 +618,7 @@ namespace OneDriveClassifier
                                                                     String sqlCommand = "DELETE FROM [tblOneDriveSensitiveData] WHERE AbsolutePath = @AbsolutePath";
                                                                     ExecuteCommand(sqlCommand, new SqlParameter("@AbsolutePath", tAbsolutePath));
                                                                     WriteErrorLog("ODReclassification", "List Item does not exist with the same name or id");
-                                                                    logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
+                                                                    logError(nProfileId, CentralAdminURL, "RCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
                                                                             tListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                     continue;
                                                                 }
@@ -679,9 +678,10 @@ namespace OneDriveClassifier
 
                                                         foreach (var field in holdfields)
                                                         {
-                                                            // Rejection compares against InternalName exactly,
-                                                            // including case and spaces.
-                                                            if (!colNameToReject.Contains(field.InternalName))
+                                                            // The list holds display names, so rejection compares
+                                                            // it with the Title as well as the InternalName,
+                                                            // exactly, including case and spaces.
+                                                            if (!colNameToReject.Contains(field.InternalName) && !colNameToReject.Contains(field.Title))
                                                             {
                                                                 columnNameToBeValidate.Add(field.InternalName);
                                                             }
@@ -749,7 +749,7 @@ namespace OneDriveClassifier
                                                                         ExecuteCommand(sqlCommand, new SqlParameter("@AbsolutePath", tAbsolutePath));
 
                                                                         WriteErrorLog("ODReclassification", "List Item does not exist with the same name or id");
-                                                                        logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
+                                                                        logError(nProfileId, CentralAdminURL, "RCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
                                                                             tListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                         continue;
                                                                     }
@@ -1016,7 +1016,7 @@ namespace OneDriveClassifier
                                                                         }
                                                                         else
                                                                         {
-                                                                            logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
+                                                                            logError(nProfileId, CentralAdminURL, "RCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
                                                                                     tListName, "", "", "Could not reclassify: Object could not be accessed", "Low");
                                                                             continue;
                                                                         }
@@ -1092,9 +1092,9 @@ namespace OneDriveClassifier
                                             {
                                                 Cont.Dispose();
                                             }
+                                            objDDClassifier.Dispose();
                                         }
                                     }
-                                    objDDClassifier.Dispose();
                                 }
                                 else
                                 {
@@ -1642,8 +1642,9 @@ namespace OneDriveClassifier
                                                             // LSTag3 is read directly here, outside the guarded
                                                             // block above. If the field is absent, the exception
                                                             // goes to the per-item catch, which records a
-                                                            // declassify failure.
-                                                            if (!string.IsNullOrEmpty(targetListItem["LSTag3"].ToString()))
+                                                            // declassify failure; a field with no value counts as
+                                                            // empty.
+                                                            if (!string.IsNullOrEmpty(targetListItem["LSTag3"]?.ToString()))
                                                             {
                                                                 sTags_fileExtraPropsCount = targetListItem["LSTag3"].ToString();
                                                                 sTags_fileExtraPropsCount = tagging.GetTagsFromSP(sTags_fileExtraPropsCount);

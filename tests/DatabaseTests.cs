@@ -91,7 +91,7 @@ namespace OneDriveClassifier.Tests
             Assert.Equal(new[] { "payroll.txt", "photo.png", "report.pdf" }, Query("SELECT ListItemName FROM tblOneDriveSensitiveData ORDER BY ListItemName"));
             Assert.Equal(new[]
             {
-                "7|https://admin.contoso.example|DCOD|" + Environment.MachineName + "|https://contoso.example/personal/alice/Documents/old-name.txt|old-name.txt|5|https://contoso.example/personal/alice|/personal/alice|Documents|Could not reclassify: Object could not be found|Low",
+                "7|https://admin.contoso.example|RCOD|" + Environment.MachineName + "|https://contoso.example/personal/alice/Documents/old-name.txt|old-name.txt|5|https://contoso.example/personal/alice|/personal/alice|Documents|Could not reclassify: Object could not be found|Low",
                 "7|https://admin.contoso.example|RCOD|" + Environment.MachineName + "|https://contoso.example/personal/bob/Documents/plan.txt|plan.txt|1|https://contoso.example/personal/bob|/personal/bob|Documents|Could not reclassify: No matching profile found|Low",
             }, Query("SELECT ProfileId, CentralAdminURL, ClassifierType, AgentServer, AbsolutePath, ListItemName, ListItemId, SiteCollectionURL, WebURL, ListName, ErrorMessage, Criticality FROM tblODErrorInfo ORDER BY ListItemName"));
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", Query("SELECT ErrorTime FROM tblODErrorInfo")[0]);
