@@ -753,7 +753,8 @@ namespace OneDriveClassifier
         }
         /// <summary>
         /// Clears only LSTag1 and LSTag2. LSTag3 and LSTag4 keep their values. listItem.File.Name
-        /// must already be loaded, or CSOM throws on first access.
+        /// must already be loaded, or CSOM throws on first access. A failed request throws with
+        /// the retry helper's failure text.
         /// </summary>
         public void RemoveTaxonomyTag(ClientContext context, ListItem listItem, List list, string strfileName, string TagValue, string strProfileCheckSum, bool bisOnline)
         {
@@ -773,19 +774,22 @@ namespace OneDriveClassifier
             // The load is queued together with any update so that a single retried request sends
             // both.
             context.Load(listItem);
-            ExecuteQueryWithIncrementalRetry(context, 5, 30000, "RemoveTaxonomyTag1");
+            string result = ExecuteQueryWithIncrementalRetry(context, 5, 30000, "RemoveTaxonomyTag1");
+            if (result != "Success")
+                throw new InvalidOperationException(result);
         }
 
         public string testTagging()
         {
             string strtagString = string.Empty;
             int i = 0;
+            ClientContext context = null;
             try
             {
                 NetworkCredential clientCredentials = new NetworkCredential("administrator", "<password>", "EXAMPLEDOMAIN");
                 string serverUrl = "http://sp-server.example:1856/";
 
-                ClientContext context = new ClientContext(serverUrl);
+                context = new ClientContext(serverUrl);
                 context.Credentials = clientCredentials;
                 context.AuthenticationMode = ClientAuthenticationMode.Default;
                 context.ExecutingWebRequest += new EventHandler<WebRequestEventArgs>(clientContext_ExecutingWebRequest);
@@ -826,6 +830,7 @@ namespace OneDriveClassifier
             catch (Exception ex)
             {
                 i = 9;
+                (context as IDisposable)?.Dispose();
             }
             return strtagString;
         }
