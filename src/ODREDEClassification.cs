@@ -1814,10 +1814,11 @@ namespace OneDriveClassifier
                                                             targetListItem["LSTag4"] = string.Empty;
                                                             targetListItem["LSTag4"] = tagging.GetSPTag(gSharePointTag_CRM);
                                                             // LSTag3 is incremented on every declassification
-                                                            // write, whether or not any patterns remain.
+                                                            // write, whether or not any patterns remain, and kept
+                                                            // in the "*value;" form that GetTagsFromSP reads back.
                                                             n_fileExtraPropsCount++;
                                                             var count = n_fileExtraPropsCount.ToString();
-                                                            targetListItem["LSTag3"] = tagging.GetSPTag(count);
+                                                            targetListItem["LSTag3"] = "*" + count + ";";
                                                             // For OneDrive for Business, SystemUpdate writes the
                                                             // tags without changing Modified or Editor. Other
                                                             // components use Update and restore the captured

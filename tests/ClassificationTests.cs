@@ -109,7 +109,7 @@ namespace OneDriveClassifier.Tests
 
             Assert.Equal("*ps;*p;*n;CreditCard*/n;*rl;4*/rl;*c;1*/c;*cn;High*/cn;*mv;10*/mv;*/p;*p;*n;Email*/n;*rl;1*/rl;*c;1*/c;*cn;Medium*/cn;*mv;1*/mv;*/p;*/ps;", sites.Value(Alice, 1, "LSTag1"));
             Assert.Equal("*crm;*cps;*t;PII*/t;*t;PCI*/t;*/cps;*rlt;5*/rlt;*mvt;11*/mvt;*count;2*/count;*/crm;", sites.Value(Alice, 1, "LSTag4"));
-            Assert.Equal((new DateTime(2026, 11, 2, 9, 15, 0).Ticks + 1).ToString(), sites.Value(Alice, 1, "LSTag3"));
+            Assert.Equal("*" + (new DateTime(2026, 11, 2, 9, 15, 0).Ticks + 1) + ";", sites.Value(Alice, 1, "LSTag3"));
 
             // Reading the item's tag builds no new serializer assembly per item.
             int assemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
