@@ -353,12 +353,12 @@ namespace OneDriveClassifier
                 if (pODReclassificationDetail.Count > 0)
                 {
                     // Get List of Found Objects under the same site collection
-                    IEnumerable<IGrouping<string, ODDeclassification>> siteCollectionDict = pODReclassificationDetail.ToList()
+                    IEnumerable<IGrouping<string, ODDeclassification>> siteCollectionGroups = pODReclassificationDetail.ToList()
                                                                 .GroupBy(x => x.SiteCollectionURL);
                     WriteErrorLog("ODReclassification", "Profile ID: " + pODReclassificationDetail.FirstOrDefault().ProfileId + " and Object Count: " +
                                 pODReclassificationDetail.Count.ToString());
                     // Use this group by data for further process i.e. Reclassify
-                    foreach (IGrouping<string, ODDeclassification> siteCollectionGroup in siteCollectionDict)
+                    foreach (IGrouping<string, ODDeclassification> siteCollectionGroup in siteCollectionGroups)
                     {
                         #region Build List of sites
 
@@ -482,19 +482,18 @@ namespace OneDriveClassifier
                                                 foreach (IGrouping<string, ODDeclassification> groupValue in group_byListItem)
 
                                                 {
-                                                    IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                                     #region Set Info for sensitive data to be inserted in CA Database.
 
                                                     // All rows in a path group share location data, so
                                                     // the first row supplies it.
-                                                    String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                                    String tListName = firstGroup.ElementAt(0).ListName;
-                                                    int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                                    String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                                    String tWebURL = groupValue.ElementAt(0).WebURL;
+                                                    String tListName = groupValue.ElementAt(0).ListName;
+                                                    int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                                    String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                                    String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                                    String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                                     #endregion
 
@@ -543,24 +542,24 @@ namespace OneDriveClassifier
 
                                                                 #region Get List Item by Name
 
-                                                                String sWebURL = "";
+                                                                String sRelativeUrl = "";
                                                                 try
                                                                 {
                                                                     OneDriveClassification objODClassification = new OneDriveClassification();
 
                                                                     try
                                                                     {
-                                                                        String bHasWeb = objODClassification.GetExactSite(tAbsolutePath);
+                                                                        String sStoredSite = objODClassification.GetExactSite(tAbsolutePath);
                                                                         // Removing the GetExactSite prefix from the stored
                                                                         // absolute path leaves the server-relative URL used
                                                                         // for the probe.
-                                                                        sWebURL = tAbsolutePath.Replace(bHasWeb, "");
+                                                                        sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
                                                                         // The file object is never loaded. ExecuteQuery
                                                                         // serves only as an existence probe, and a "not
                                                                         // found" message means the file is gone. Other probe
                                                                         // errors fall through to the name search.
-                                                                        var sFile = Cont.Web.GetFileByServerRelativeUrl(sWebURL);
+                                                                        var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                         Cont.ExecuteQuery();
                                                                     }
                                                                     finally
@@ -590,15 +589,15 @@ namespace OneDriveClassifier
                                                                 // Removing the item name leaves the folder path.
                                                                 // Replace removes every occurrence of the name, not
                                                                 // only the last segment.
-                                                                sWebURL = sWebURL.Replace(tListItemName, "");
+                                                                sRelativeUrl = sRelativeUrl.Replace(tListItemName, "");
                                                                 CamlQuery oCamlQuery = new CamlQuery();
                                                                 // An empty folder path leaves
                                                                 // FolderServerRelativeUrl unset, so the query
                                                                 // searches the list's root folder instead of a
                                                                 // subfolder.
-                                                                if (sWebURL != "")
+                                                                if (sRelativeUrl != "")
                                                                 {
-                                                                    oCamlQuery.FolderServerRelativeUrl = sWebURL;
+                                                                    oCamlQuery.FolderServerRelativeUrl = sRelativeUrl;
                                                                 }
                                                                 // The name is escaped so characters such as &, < and
                                                                 // quotes cannot break the CAML XML. The match is an
@@ -699,9 +698,9 @@ namespace OneDriveClassifier
                                                             Cont.Load(targetListItem);
                                                             Cont.ExecuteQuery();
                                                             var fileRef = targetListItem.FieldValues["FileRef"].ToString();
-                                                            var bHasWeb = objODClassifier.GetExactSite(tAbsolutePath);
+                                                            var sExactSite = objODClassifier.GetExactSite(tAbsolutePath);
 
-                                                            var absPath = bHasWeb + fileRef;
+                                                            var absPath = sExactSite + fileRef;
                                                             // When the server path contains "_." but the stored
                                                             // path does not, the leaf name is swapped for Title
                                                             // before comparing. For example, leaf "a_.docx" with
@@ -720,17 +719,17 @@ namespace OneDriveClassifier
                                                             if (absPath != tAbsolutePath)
                                                             {
                                                                 WriteErrorLog("ODReclassification", "List Item moved or renamed");
-                                                                String sWebURL = "";
+                                                                String sRelativeUrl = "";
                                                                 try
                                                                 {
                                                                     OneDriveClassification objODClassification = new OneDriveClassification();
 
                                                                     try
                                                                     {
-                                                                        String bHasWeb1 = objODClassification.GetExactSite(tAbsolutePath);
-                                                                        sWebURL = tAbsolutePath.Replace(bHasWeb1, "");
+                                                                        String sStoredSite = objODClassification.GetExactSite(tAbsolutePath);
+                                                                        sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
-                                                                        var sFile = Cont.Web.GetFileByServerRelativeUrl(sWebURL);
+                                                                        var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                         Cont.ExecuteQuery();
                                                                     }
                                                                     finally
@@ -756,11 +755,11 @@ namespace OneDriveClassifier
                                                                 }
 
 
-                                                                sWebURL = sWebURL.Replace(tListItemName, "");
+                                                                sRelativeUrl = sRelativeUrl.Replace(tListItemName, "");
                                                                 CamlQuery oCamlQuery = new CamlQuery();
-                                                                if (sWebURL != "")
+                                                                if (sRelativeUrl != "")
                                                                 {
-                                                                    oCamlQuery.FolderServerRelativeUrl = sWebURL;
+                                                                    oCamlQuery.FolderServerRelativeUrl = sRelativeUrl;
                                                                 }
                                                                 String camlQuery = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(tListItemName) + "</Value></Eq></Where></Query></View>";
                                                                 oCamlQuery.ViewXml = camlQuery;
@@ -781,33 +780,33 @@ namespace OneDriveClassifier
                                                                 }
                                                             }
 
-                                                            var targetField = targetListItem.FieldValues["FileLeafRef"].ToString();
+                                                            var targetItemName = targetListItem.FieldValues["FileLeafRef"].ToString();
                                                             // Names ending in a numeric "extension" use Title as
                                                             // the display name. If Title is missing or empty,
                                                             // FileLeafRef is used instead.
-                                                            var extstr = targetField.Substring(targetField.LastIndexOf('.') + 1);
+                                                            var extstr = targetItemName.Substring(targetItemName.LastIndexOf('.') + 1);
                                                             int n;
                                                             if (int.TryParse(extstr, out n))
                                                             {
                                                                 try
                                                                 {
-                                                                    targetField = targetListItem.FieldValues["Title"].ToString();
+                                                                    targetItemName = targetListItem.FieldValues["Title"].ToString();
                                                                 }
                                                                 catch (Exception)
                                                                 {
-                                                                    targetField = targetListItem.FieldValues["FileLeafRef"].ToString();
+                                                                    targetItemName = targetListItem.FieldValues["FileLeafRef"].ToString();
                                                                 }
-                                                                if (targetField == "")
+                                                                if (targetItemName == "")
                                                                 {
-                                                                    targetField = targetListItem.FieldValues["FileLeafRef"].ToString();
+                                                                    targetItemName = targetListItem.FieldValues["FileLeafRef"].ToString();
                                                                 }
                                                             }
 
-                                                            WriteErrorLog("ODReclassification", "Target List Item aquired :"+ targetField);
+                                                            WriteErrorLog("ODReclassification", "Target List Item aquired :"+ targetItemName);
                                                             // The comparison is case-insensitive. If the name
                                                             // still differs after the lookups, the record is
                                                             // treated as gone and its row is deleted.
-                                                            if (targetField.ToLower() != tListItemName.ToLower())
+                                                            if (targetItemName.ToLower() != tListItemName.ToLower())
                                                             {
                                                                 String sqlCommand = "DELETE FROM [tblOneDriveSensitiveData] WHERE AbsolutePath = @AbsolutePath";
                                                                 ExecuteCommand(sqlCommand, new SqlParameter("@AbsolutePath", tAbsolutePath));
@@ -818,7 +817,7 @@ namespace OneDriveClassifier
                                                             }
                                                             // From here on, reports and error rows use the name
                                                             // currently on the server.
-                                                            tListItemName = targetField;
+                                                            tListItemName = targetItemName;
 
                                                             #endregion
 
@@ -954,7 +953,7 @@ namespace OneDriveClassifier
                                                             // Its return value is the list of classification
                                                             // types found.
                                                             existingClassificationTypeDetails = objODClassifier.ClassifyListItemMain(columnNameToBeValidate, bIsOneDriveForBusiness, profileDetail, ref objDDClassifier, Cont,
-                                                                listRecords, targetListItem, webRecord, siteUrl, bIsReclassification, ref sReportMessage, ref sFailedData, ref targetFile, ref targetField,
+                                                                listRecords, targetListItem, webRecord, siteUrl, bIsReclassification, ref sReportMessage, ref sFailedData, ref targetFile, ref targetItemName,
                                                                 ref sObjectPath, ref sFileRelativeUrl, ref sLastModifiedTime, ref modifiedDetail, ref bIsTagRequired, ref complianceTypes, ref sensitiveDataDetails);
                                                             WriteErrorLog("ODReclassification", "tag created");
                                                             columnNameToBeValidate.Clear();
@@ -976,7 +975,7 @@ namespace OneDriveClassifier
                                                                     // logged.
                                                                     if (!string.IsNullOrEmpty(sTagString) && !string.IsNullOrEmpty(sComplianceTag))
                                                                     {
-                                                                        if (tagging.TagObject(bIsOneDriveForBusiness, profileDetail, Cont, listRecords, targetListItem, targetField, sObjectPath, webRecord, siteUrl,
+                                                                        if (tagging.TagObject(bIsOneDriveForBusiness, profileDetail, Cont, listRecords, targetListItem, targetItemName, sObjectPath, webRecord, siteUrl,
                                                                             sTagString, sLastModifiedTime, modifiedDetail, bIsReclassification, sComplianceTag))
                                                                         {
                                                                             SuccessDataTable successData = new SuccessDataTable();
@@ -986,12 +985,12 @@ namespace OneDriveClassifier
                                                                             // The last path segment is replaced with the current
                                                                             // item name, so the success record points at the
                                                                             // renamed file.
-                                                                            if (targetField != "")
+                                                                            if (targetItemName != "")
                                                                             {
                                                                                 if (sAbsolutePath.LastIndexOf('/') != -1)
                                                                                 {
                                                                                     sAbsolutePath = sAbsolutePath.Substring(0, sAbsolutePath.LastIndexOf('/') + 1);
-                                                                                    sAbsolutePath += targetField;
+                                                                                    sAbsolutePath += targetItemName;
                                                                                 }
                                                                             }
                                                                             // The central admin URL comes from the profile's
@@ -1002,7 +1001,7 @@ namespace OneDriveClassifier
                                                                             successData.ProfileId = profileDetail.ProfileID;
                                                                             successData.LastModifiedTime = sLastModifiedTime;
                                                                             successData.AbsolutePath = sAbsolutePath;
-                                                                            successData.ListItemName = targetField;
+                                                                            successData.ListItemName = targetItemName;
                                                                             successData.ListItemId = targetListItem.Id;
                                                                             successData.UserAccountURL = siteUrl;
                                                                             successData.WebURL = webRecord.ServerRelativeUrl;
@@ -1106,17 +1105,16 @@ namespace OneDriveClassifier
 
                                     foreach (IGrouping<string, ODDeclassification> groupValue in groupvaluesResult)
                                     {
-                                        IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                         #region Set Info for sensitive data to be inserted in CA Database.
 
-                                        String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                        String tListName = firstGroup.ElementAt(0).ListName;
-                                        int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                        String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                        String tWebURL = groupValue.ElementAt(0).WebURL;
+                                        String tListName = groupValue.ElementAt(0).ListName;
+                                        int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                        String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                        String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                        String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                         #endregion
 
@@ -1132,17 +1130,16 @@ namespace OneDriveClassifier
 
                                 foreach (IGrouping<string, ODDeclassification> groupValue in groupvaluesResult)
                                 {
-                                    IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                     #region Set Info for sensitive data to be inserted in CA Database.
 
-                                    String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                    String tListName = firstGroup.ElementAt(0).ListName;
-                                    int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                    String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                    String tWebURL = groupValue.ElementAt(0).WebURL;
+                                    String tListName = groupValue.ElementAt(0).ListName;
+                                    int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                    String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                    String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                    String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                     #endregion
 
@@ -1169,17 +1166,16 @@ namespace OneDriveClassifier
 
                             foreach (IGrouping<string, ODDeclassification> groupValue in groupvaluesResult)
                             {
-                                IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                 #region Set Info for sensitive data to be inserted in CA Database.
 
-                                String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                String tListName = firstGroup.ElementAt(0).ListName;
-                                int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                String tWebURL = groupValue.ElementAt(0).WebURL;
+                                String tListName = groupValue.ElementAt(0).ListName;
+                                int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                 #endregion
 
@@ -1225,11 +1221,11 @@ namespace OneDriveClassifier
                     // int.Parse is outside the per-group try blocks.
                     WriteErrorLog("ODDeclassification", "Profile ID: " + pODDeclassificationDetail.FirstOrDefault().ProfileId + " and Object Count: " + pODDeclassificationDetail.Count.ToString());
                     // Get List of Found Objects under the same site collection
-                    IEnumerable<IGrouping<string, ODDeclassification>> siteCollectionDict = pODDeclassificationDetail.ToList()
+                    IEnumerable<IGrouping<string, ODDeclassification>> siteCollectionGroups = pODDeclassificationDetail.ToList()
                                                                 .GroupBy(x => x.SiteCollectionURL);
 
                     // Use this group by data for furthe process
-                    foreach (IGrouping<string, ODDeclassification> siteCollectionGroup in siteCollectionDict)
+                    foreach (IGrouping<string, ODDeclassification> siteCollectionGroup in siteCollectionGroups)
                     {
 
                         #region Build List of sites
@@ -1364,17 +1360,16 @@ namespace OneDriveClassifier
                                                            .GroupBy(x => x.AbsolutePath);
                                         foreach (IGrouping<string, ODDeclassification> groupValue in group_byListItem)
                                         {
-                                            IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                             #region Set Info for sensitive data to be inserted in CA Database.
 
-                                            String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                            String tListName = firstGroup.ElementAt(0).ListName;
-                                            int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                            String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                            String tWebURL = groupValue.ElementAt(0).WebURL;
+                                            String tListName = groupValue.ElementAt(0).ListName;
+                                            int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                            String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
                                             
-                                            String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                            String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                             #endregion
 
@@ -1414,17 +1409,17 @@ namespace OneDriveClassifier
                                                         WriteErrorLog("ODDeclassification", "List Item does not exist with same ID");
                                                         #region Get List Item by Name
 
-                                                        String sWebURL = "";
+                                                        String sRelativeUrl = "";
                                                         try
                                                         {
                                                             OneDriveClassification objODClassification = new OneDriveClassification();
 
                                                             try
                                                             {
-                                                                String bHasWeb = objODClassification.GetExactSite(tAbsolutePath);
-                                                                sWebURL = tAbsolutePath.Replace(bHasWeb, "");
+                                                                String sStoredSite = objODClassification.GetExactSite(tAbsolutePath);
+                                                                sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
-                                                                var sFile = Cont.Web.GetFileByServerRelativeUrl(sWebURL);
+                                                                var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                 Cont.ExecuteQuery();
                                                             }
                                                             finally
@@ -1448,11 +1443,11 @@ namespace OneDriveClassifier
                                                                 continue;
                                                             }
                                                         }
-                                                        sWebURL = sWebURL.Replace(tListItemName, "");
+                                                        sRelativeUrl = sRelativeUrl.Replace(tListItemName, "");
                                                         CamlQuery oCamlQuery = new CamlQuery();
-                                                        if (sWebURL != "")
+                                                        if (sRelativeUrl != "")
                                                         {
-                                                            oCamlQuery.FolderServerRelativeUrl = sWebURL;
+                                                            oCamlQuery.FolderServerRelativeUrl = sRelativeUrl;
                                                         }
                                                         String camlQuery = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(tListItemName) + "</Value></Eq></Where></Query></View>";
                                                         oCamlQuery.ViewXml = camlQuery;
@@ -1496,9 +1491,9 @@ namespace OneDriveClassifier
                                                         // the GetExactSite prefix plus FileRef, then compare
                                                         // it with the stored path.
                                                         var fileRef = targetListItem.FieldValues["FileRef"].ToString();
-                                                        var bHasWEb = objODClassification.GetExactSite(tAbsolutePath);
+                                                        var sExactSite = objODClassification.GetExactSite(tAbsolutePath);
 
-                                                        var absPath = bHasWEb + fileRef;
+                                                        var absPath = sExactSite + fileRef;
                                                         if (absPath.Contains("_.") && !tAbsolutePath.Contains("_."))
                                                         {
                                                             var fileLeaf = targetListItem.FieldValues["FileLeafRef"].ToString();
@@ -1508,17 +1503,17 @@ namespace OneDriveClassifier
                                                         if (absPath != tAbsolutePath)
                                                         {
                                                             WriteErrorLog("ODDeclassification", "List Item may have been moved or renamed");
-                                                            String sWebURL = "";
+                                                            String sRelativeUrl = "";
                                                             try
                                                             {
                                                                 OneDriveClassification objODPathClassification = new OneDriveClassification();
 
                                                                 try
                                                                 {
-                                                                    String bHasWeb = objODPathClassification.GetExactSite(tAbsolutePath);
-                                                                    sWebURL = tAbsolutePath.Replace(bHasWeb, "");
+                                                                    String sStoredSite = objODPathClassification.GetExactSite(tAbsolutePath);
+                                                                    sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
-                                                                    var sFile = Cont.Web.GetFileByServerRelativeUrl(sWebURL);
+                                                                    var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                     Cont.ExecuteQuery();
                                                                 }
                                                                 finally
@@ -1542,11 +1537,11 @@ namespace OneDriveClassifier
                                                                 }
                                                             }
 
-                                                            sWebURL = sWebURL.Replace(tListItemName, "");
+                                                            sRelativeUrl = sRelativeUrl.Replace(tListItemName, "");
                                                             CamlQuery oCamlQuery = new CamlQuery();
-                                                            if (sWebURL != "")
+                                                            if (sRelativeUrl != "")
                                                             {
-                                                                oCamlQuery.FolderServerRelativeUrl = sWebURL;
+                                                                oCamlQuery.FolderServerRelativeUrl = sRelativeUrl;
                                                             }
                                                             String camlQuery = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(tListItemName) + "</Value></Eq></Where></Query></View>";
                                                             oCamlQuery.ViewXml = camlQuery;
@@ -1571,26 +1566,26 @@ namespace OneDriveClassifier
                                                         // Same rule as reclassification: a numeric extension
                                                         // switches the name to Title, falling back to
                                                         // FileLeafRef.
-                                                        var targetField = targetListItem.FieldValues["FileLeafRef"].ToString();
-                                                        var extstr = targetField.Substring(targetField.LastIndexOf('.')+1);
+                                                        var targetItemName = targetListItem.FieldValues["FileLeafRef"].ToString();
+                                                        var extstr = targetItemName.Substring(targetItemName.LastIndexOf('.')+1);
                                                         int n;
                                                         if (int.TryParse(extstr, out n))
                                                         {
                                                             try
                                                             {
-                                                                targetField = targetListItem.FieldValues["Title"].ToString();
+                                                                targetItemName = targetListItem.FieldValues["Title"].ToString();
                                                             }
                                                             catch (Exception)
                                                             {
-                                                                targetField = targetListItem.FieldValues["FileLeafRef"].ToString();
+                                                                targetItemName = targetListItem.FieldValues["FileLeafRef"].ToString();
                                                             }
-                                                            if (targetField == "")
+                                                            if (targetItemName == "")
                                                             {
-                                                                targetField = targetListItem.FieldValues["FileLeafRef"].ToString();
+                                                                targetItemName = targetListItem.FieldValues["FileLeafRef"].ToString();
                                                             }
                                                         }
-                                                        WriteErrorLog("ODDeclassification", "List Item aquired: " + targetField);
-                                                        if (targetField.ToLower() != tListItemName.ToLower())
+                                                        WriteErrorLog("ODDeclassification", "List Item aquired: " + targetItemName);
+                                                        if (targetItemName.ToLower() != tListItemName.ToLower())
                                                         {
                                                             String sqlCommand = "DELETE FROM [tblOneDriveSensitiveData] WHERE AbsolutePath = @AbsolutePath";
                                                             ExecuteCommand(sqlCommand, new SqlParameter("@AbsolutePath", tAbsolutePath));
@@ -1598,7 +1593,7 @@ namespace OneDriveClassifier
                                                                         tListName, "", "", "Could not declassify: Object could not be found", "Low");
                                                             continue;
                                                         }
-                                                        tListItemName = targetField;
+                                                        tListItemName = targetItemName;
 
                                                         #endregion
 
@@ -1728,9 +1723,9 @@ namespace OneDriveClassifier
                                                             }
                                                             #endregion
 
-                                                            long passRate = 0;
-                                                            long passedValue = 0;
-                                                            long countValue = 0;
+                                                            long monetaryTotal = 0;
+                                                            long riskTotal = 0;
+                                                            long countTotal = 0;
                                                             string resultingClassificationType = "";
                                                             string complianceList = "";
 
@@ -1752,10 +1747,10 @@ namespace OneDriveClassifier
 
                                                                         // Totals are weighted by instance count. Risk level
                                                                         // 3 with count 2 and monetary 5 adds 6 to
-                                                                        // passedValue, 10 to passRate and 2 to countValue.
-                                                                        passedValue += (tempResult.RiskLevel) * (tempResult.count);
-                                                                        passRate += (tempResult.Monetary) * (tempResult.count);
-                                                                        countValue += tempResult.count;
+                                                                        // riskTotal, 10 to monetaryTotal and 2 to countTotal.
+                                                                        riskTotal += (tempResult.RiskLevel) * (tempResult.count);
+                                                                        monetaryTotal += (tempResult.Monetary) * (tempResult.count);
+                                                                        countTotal += tempResult.count;
                                                                     }
                                                                 }
                                                             }
@@ -1800,7 +1795,7 @@ namespace OneDriveClassifier
                                                             // The compliance tag is laid out as
                                                             // <crm><cps><t>…</t>…</cps><rlt>risk</rlt><mvt>monetary</mvt><count>n</count></crm>,
                                                             // using the totals computed above.
-                                                            String str_tags_ms = "<rlt>" + passedValue.ToString() + "</rlt>" + "<mvt>" + passRate.ToString() + "</mvt>" + "<count>" + countValue.ToString() + "</count>";
+                                                            String str_tags_ms = "<rlt>" + riskTotal.ToString() + "</rlt>" + "<mvt>" + monetaryTotal.ToString() + "</mvt>" + "<count>" + countTotal.ToString() + "</count>";
                                                             fCompliance = "<crm>" + fCompliance + str_tags_ms + "</crm>";
                                                             gSharePointTag_CRM = fCompliance;
                                                             #endregion
@@ -1859,7 +1854,7 @@ namespace OneDriveClassifier
 
                                                             // When no classification type and no totals remain,
                                                             // the row is deleted instead of updated.
-                                                            if (resultingClassificationType == "" && passedValue == 0 && passRate == 0 && countValue == 0)
+                                                            if (resultingClassificationType == "" && riskTotal == 0 && monetaryTotal == 0 && countTotal == 0)
                                                             {
                                                                 sqlCommand = "DELETE FROM [tblOneDriveSensitiveData] WHERE AbsolutePath = @AbsolutePath";
                                                             }
@@ -1869,9 +1864,9 @@ namespace OneDriveClassifier
                                                                     ", MonetaryValue = @MonetaryValue ,Count = @Count ,Compliance = @Compliance Where AbsolutePath" +
                                                                     " = @AbsolutePath";
                                                                 sqlParameters.Add(new SqlParameter("@ClassificationType", resultingClassificationType));
-                                                                sqlParameters.Add(new SqlParameter("@RiskLevel", passedValue));
-                                                                sqlParameters.Add(new SqlParameter("@MonetaryValue", passRate));
-                                                                sqlParameters.Add(new SqlParameter("@Count", countValue));
+                                                                sqlParameters.Add(new SqlParameter("@RiskLevel", riskTotal));
+                                                                sqlParameters.Add(new SqlParameter("@MonetaryValue", monetaryTotal));
+                                                                sqlParameters.Add(new SqlParameter("@Count", countTotal));
                                                                 sqlParameters.Add(new SqlParameter("@Compliance", complianceList));
                                                             }
                                                             // This runs for both branches above. The log line
@@ -1944,17 +1939,16 @@ namespace OneDriveClassifier
 
                                     foreach (IGrouping<string, ODDeclassification> groupValue in groupValuesResults)
                                     {
-                                        IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                         #region Set Info for sensitive data to be inserted in CA Database.
 
-                                        String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                        String tListName = firstGroup.ElementAt(0).ListName;
-                                        int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                        String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                        String tWebURL = groupValue.ElementAt(0).WebURL;
+                                        String tListName = groupValue.ElementAt(0).ListName;
+                                        int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                        String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                        String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                        String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                         #endregion
 
@@ -1970,17 +1964,16 @@ namespace OneDriveClassifier
                                                             .GroupBy(x => x.AbsolutePath);
                                 foreach (IGrouping<string, ODDeclassification> groupValue in groupValuesResults)
                                 {
-                                    IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                     #region Set Info for sensitive data to be inserted in CA Database.
 
-                                    String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                    String tListName = firstGroup.ElementAt(0).ListName;
-                                    int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                    String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                    String tWebURL = groupValue.ElementAt(0).WebURL;
+                                    String tListName = groupValue.ElementAt(0).ListName;
+                                    int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                    String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                    String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                    String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                     #endregion
 
@@ -2005,17 +1998,16 @@ namespace OneDriveClassifier
 
                             foreach (IGrouping<string, ODDeclassification> groupValue in groupValuesResults)
                             {
-                                IGrouping<string, ODDeclassification> firstGroup = groupValue;
 
 
                                 #region Set Info for sensitive data to be inserted in CA Database.
 
-                                String tWebURL = firstGroup.ElementAt(0).WebURL;
-                                String tListName = firstGroup.ElementAt(0).ListName;
-                                int tListItemId = firstGroup.ElementAt(0).ListItemId;
-                                String tAbsolutePath = firstGroup.ElementAt(0).AbsolutePath;
+                                String tWebURL = groupValue.ElementAt(0).WebURL;
+                                String tListName = groupValue.ElementAt(0).ListName;
+                                int tListItemId = groupValue.ElementAt(0).ListItemId;
+                                String tAbsolutePath = groupValue.ElementAt(0).AbsolutePath;
 
-                                String tListItemName = firstGroup.ElementAt(0).ListItemName;
+                                String tListItemName = groupValue.ElementAt(0).ListItemName;
 
                                 #endregion
 
