@@ -145,9 +145,7 @@ namespace OneDriveClassifier
         }
         public long convertStringToLong(string str)
         {
-            long lValue = 0;
-            lValue = Convert.ToInt64(str);
-            return lValue;
+            return Convert.ToInt64(str);
         }
         public void WriteErrorLog(string Error)
         {
@@ -160,7 +158,7 @@ namespace OneDriveClassifier
                     Directory.CreateDirectory(strCurDir);
                 }
                 strCurDir = strCurDir + "\\SPLogs_.txt";
-                System.IO.File.AppendAllText(@strCurDir, DateTime.Now.ToString() + "   " + Error + Environment.NewLine);
+                System.IO.File.AppendAllText(strCurDir, DateTime.Now.ToString() + "   " + Error + Environment.NewLine);
             }
             catch
             {
@@ -174,10 +172,8 @@ namespace OneDriveClassifier
         /// </summary>
         public string ExecuteQueryWithIncrementalRetry(ClientContext context, int retryCount, int delay, string FunctionName)
         {
-            string sTimeoutValue = string.Empty;
             try
             {
-                sTimeoutValue = context.RequestTimeout.ToString();
                 int retryAttempts = 0;
                 int backoffInterval = delay;
                 if (retryCount <= 0)
@@ -222,7 +218,6 @@ namespace OneDriveClassifier
             }
             catch (Exception exOuter)
             {
-                sTimeoutValue = context.RequestTimeout.ToString();
                 return "Failed: Outer Exception, " + exOuter.Message.ToString();
             }
         }
@@ -234,7 +229,7 @@ namespace OneDriveClassifier
         /// </summary>
         public string GetTagsFromSP(string oldValue)
         {
-            string strVersionString = string.Empty;
+            string strValue = string.Empty;
             try
             {
                 int n = 0;
@@ -244,11 +239,11 @@ namespace OneDriveClassifier
                     n = oldValue.IndexOf("*");
                     if (n >= 0)
                     {
-                        strVersionString = oldValue.Substring(n + 1);
-                        n1 = strVersionString.IndexOf(";");
+                        strValue = oldValue.Substring(n + 1);
+                        n1 = strValue.IndexOf(";");
                         if (n1 >= 0)
                         {
-                            strVersionString = strVersionString.Substring(0, n1);
+                            strValue = strValue.Substring(0, n1);
                         }
                     }
                 }
@@ -258,7 +253,7 @@ namespace OneDriveClassifier
             {
 
             }
-            return strVersionString;
+            return strValue;
         }
 
         public string GetTaxonomyField(ClientContext context, ListItem listItem, List list, string strfileName, string TagValue)
@@ -304,7 +299,6 @@ namespace OneDriveClassifier
                 bool bFoundTag2 = false;
                 bool bFoundTag3 = false;
                 bool bFoundTag4 = false;
-                bool bColumnFound = false;
                 string[] sTagFiledNames = new string[] { "LSTag1", "LSTag2", "LSTag3", "LSTag4" };
 
                 FieldCollection fields = list.Fields;
@@ -334,7 +328,6 @@ namespace OneDriveClassifier
                     }
                     if (bFoundTag1 && bFoundTag2 && bFoundTag3 && bFoundTag4)
                     {
-                        bColumnFound = true;
                         GC.Collect();
                         return true;
                     }
@@ -485,7 +478,6 @@ namespace OneDriveClassifier
                 bool bFoundTag1 = false;
                 bool bFoundTag2 = false;
                 bool bFoundTag3 = false;
-                bool bColumnFound = false;
                 context.RequestTimeout = 180000;
                 context.Load(web);
 
@@ -517,7 +509,6 @@ namespace OneDriveClassifier
                     }
                     if (bFoundTag1 && bFoundTag2 && bFoundTag3 && bFoundTag4)
                     {
-                        bColumnFound = true;
                         GC.Collect();
                         return true;
                     }
@@ -527,12 +518,11 @@ namespace OneDriveClassifier
                     try
                     {
                         Guid lstCOLID = Guid.NewGuid();
-                        Field resultf = null;
                         // Name and StaticName are fixed to the tag name, with the internal-name
                         // hint, so later lookups by "LSTag1" match. A fresh GUID is used for each
                         // new column.
                         var schema = "<Field ID='{" + lstCOLID.ToString() + "}' Type='Note' Name='LSTag1' StaticName='LSTag1' DisplayName='LSTag1' NumLines='6' RichText='TRUE' RichTextMode='FullHtml' IsolateStyles='TRUE' Sortable='FALSE' Hidden='TRUE' />";
-                        resultf = web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
+                        web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
                         context.RequestTimeout = 180000;
                         context.ExecuteQuery();
                     }
@@ -549,9 +539,8 @@ namespace OneDriveClassifier
                     try
                     {
                         Guid lstCOLID = Guid.NewGuid();
-                        Field resultf = null;
                         var schema = "<Field ID='{" + lstCOLID.ToString() + "}' Type='Note' Name='LSTag2' StaticName='LSTag2' DisplayName='LSTag2' NumLines='6' RichText='TRUE' RichTextMode='FullHtml' IsolateStyles='TRUE' Sortable='FALSE' Hidden='TRUE' />";
-                        resultf = web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
+                        web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
                         context.RequestTimeout = 180000;
                         context.ExecuteQuery();
                     }
@@ -567,9 +556,8 @@ namespace OneDriveClassifier
                     try
                     {
                         Guid lstCOLID = Guid.NewGuid();
-                        Field resultf = null;
                         var schema = "<Field ID='{" + lstCOLID.ToString() + "}' Type='Note' Name='LSTag3' StaticName='LSTag3' DisplayName='LSTag3' NumLines='6' RichText='TRUE' RichTextMode='FullHtml' IsolateStyles='TRUE' Sortable='FALSE' Hidden='TRUE' />";
-                        resultf = web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
+                        web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
                         context.RequestTimeout = 180000;
                         context.ExecuteQuery();
                     }
@@ -585,9 +573,8 @@ namespace OneDriveClassifier
                     try
                     {
                         Guid lstCOLID = Guid.NewGuid();
-                        Field resultf = null;
                         var schema = "<Field ID='{" + lstCOLID.ToString() + "}' Type='Note' Name='LSTag4' StaticName='LSTag4' DisplayName='LSTag4' NumLines='6' RichText='TRUE' RichTextMode='FullHtml' IsolateStyles='TRUE' Sortable='FALSE' Hidden='TRUE' />";
-                        resultf = web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
+                        web.Fields.AddFieldAsXml(schema, true, AddFieldOptions.AddToAllContentTypes | AddFieldOptions.AddFieldInternalNameHint);
                         context.RequestTimeout = 180000;
                         context.ExecuteQuery();
                     }
@@ -644,7 +631,6 @@ namespace OneDriveClassifier
         {
             string strfinalTags = string.Empty;
             Dictionary<string, PatternElement> mapPatternCollection = new Dictionary<string, PatternElement>();
-            PatternElement objPatternElementSP;
             try
             {
                 if (listTagString != null)
@@ -663,15 +649,14 @@ namespace OneDriveClassifier
                                 PatternSPDDCSet objPatternSet = null;
                                 // Each tag must be XML with root element "ps", so a tag stored in
                                 // SharePoint form must go through GeDDTag first.
-                                XmlSerializer deserializer = PatternSetSerializer;
                                 using (StringReader reader = new StringReader(tag))
                                 {
-                                    objPatternSet = (PatternSPDDCSet)deserializer.Deserialize(reader);
+                                    objPatternSet = (PatternSPDDCSet)PatternSetSerializer.Deserialize(reader);
                                     foreach (PatternSPDDC patternItemobj in objPatternSet.PatternsSP)
                                     {
                                         if (!string.IsNullOrEmpty(patternItemobj.Name))
                                         {
-                                            objPatternElementSP = new PatternElement();
+                                            PatternElement objPatternElementSP = new PatternElement();
                                             objPatternElementSP.RiskLevel = patternItemobj.RiskLevel;
 
                                             objPatternElementSP.Confidence = patternItemobj.Confidence;
@@ -736,20 +721,18 @@ namespace OneDriveClassifier
         /// </summary>
         public string GetSPTag(string strTag)
         {
-            string strVersionString = string.Empty;
-            strVersionString = strTag.Replace('<', '*');
-            strVersionString = strVersionString.Replace('>', ';');
-            return strVersionString;
+            string strSPTag = strTag.Replace('<', '*');
+            strSPTag = strSPTag.Replace('>', ';');
+            return strSPTag;
         }
         /// <summary>
         /// Reverses GetSPTag: every '*' becomes '&lt;' and every ';' becomes '&gt;'.
         /// </summary>
         public string GeDDTag(string strTag)
         {
-            string strVersionString = string.Empty;
-            strVersionString = strTag.Replace("*", "<");
-            strVersionString = strVersionString.Replace(";", ">");
-            return strVersionString;
+            string strDDTag = strTag.Replace("*", "<");
+            strDDTag = strDDTag.Replace(";", ">");
+            return strDDTag;
         }
         /// <summary>
         /// Clears only LSTag1 and LSTag2. LSTag3 and LSTag4 keep their values. listItem.File.Name
@@ -782,7 +765,6 @@ namespace OneDriveClassifier
         public string testTagging()
         {
             string strtagString = string.Empty;
-            int i = 0;
             ClientContext context = null;
             try
             {
@@ -797,8 +779,7 @@ namespace OneDriveClassifier
                 context.ExecuteQuery();
                 ListItemCollectionPosition position = null;
                 var list = context.Web.Lists.GetByTitle("MyDoc1");
-                CamlQuery query = new CamlQuery();
-                query = CamlQuery.CreateAllItemsQuery();
+                CamlQuery query = CamlQuery.CreateAllItemsQuery();
                 query.ListItemCollectionPosition = position;
                 ListItemCollection items = list.GetItems(query);
                 context.Load(items);
@@ -815,7 +796,6 @@ namespace OneDriveClassifier
                         context.Load(item);
                         context.ExecuteQuery();
                         String path = item["FileRef"].ToString();
-                        i++;
                         if (path == "MyDoc1/regex data extensions (82) - Copy/data.pages")
                         {
                             string tag = (string)item["LSTag1"];
@@ -825,12 +805,11 @@ namespace OneDriveClassifier
                     }
                 }
                 context.ExecuteQuery();
-                (context as IDisposable).Dispose();
+                context.Dispose();
             }
             catch (Exception ex)
             {
-                i = 9;
-                (context as IDisposable)?.Dispose();
+                context?.Dispose();
             }
             return strtagString;
         }
