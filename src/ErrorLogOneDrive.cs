@@ -24,10 +24,9 @@ namespace OneDriveClassifier
                 // Example: C:\App\bin\Tool.exe gets a trailing slash, so GetParent yields the exe
                 // path itself and Parent yields C:\App\bin.
                 string path = Assembly.GetEntryAssembly().Location;
-                string trimStart = (path.TrimEnd('\\'));
-                DirectoryInfo dirinfo = Directory.GetParent(trimStart.EndsWith(@"\") ? trimStart : trimStart + "\\");
-                string p = dirinfo.Parent.FullName;
-                return p;
+                string trimmedPath = path.TrimEnd('\\');
+                DirectoryInfo dirinfo = Directory.GetParent(trimmedPath.EndsWith(@"\") ? trimmedPath : trimmedPath + "\\");
+                return dirinfo.Parent.FullName;
 
             }
         }
@@ -49,14 +48,14 @@ namespace OneDriveClassifier
                 {
                     filename = "OneDrive_log_";
                     dir = ExecutionPath;
-                    dirLoc = @dir.TrimEnd('\\') + "\\" + "AddOneDriveLog";
+                    dirLoc = dir.TrimEnd('\\') + "\\" + "AddOneDriveLog";
 
                 }
                 if (ilogId == 1)
                 {
                     filename = string.Empty;
                     dir = ExecutionPath;
-                    dirLoc = @dir.TrimEnd('\\') + "\\" + "AddOneDriveDBLog";
+                    dirLoc = dir.TrimEnd('\\') + "\\" + "AddOneDriveDBLog";
 
                 }
 
@@ -88,9 +87,8 @@ namespace OneDriveClassifier
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var _ = ex.Message;
             }
 
         }

@@ -91,7 +91,7 @@ namespace OneDriveClassifier
         #region Error Log
 
         /// <summary>
-        /// This method will write all the eror logs into a given folder with given fime name.
+        /// This method will write all the error logs into a given folder with given file name.
         /// </summary>
         public void WriteErrorLog(string fileName, string Error, string LogFolderpath = "", bool bIsFailed = false, bool bIsSQL = false)
         {
@@ -136,19 +136,19 @@ namespace OneDriveClassifier
         /// </summary>
         private double GetFileSizeInMB(String str_FilePath)
         {
-            double dLenth = 0;
+            double dLength = 0;
             try
             {
                 System.IO.FileInfo fInfo = new System.IO.FileInfo(str_FilePath);
                 long numBytes = fInfo.Length;
                 // Bytes are divided by 1024 twice: 1,572,864 bytes gives 1.5.
-                dLenth = numBytes / 1024f / 1024f;
+                dLength = numBytes / 1024f / 1024f;
             }
             catch (System.Exception)
             {
 
             }
-            return dLenth;
+            return dLength;
         }
 
 
@@ -403,8 +403,7 @@ namespace OneDriveClassifier
                                 #region Match Profile From Profile List
 
                                 var profileDetailsList = pProfileList.Value.AsEnumerable().Where(profile => profile.ProfileID == nProfileId);
-                                Profile profileDetail = new Profile();
-                                profileDetail = profileDetailsList.FirstOrDefault();
+                                Profile profileDetail = profileDetailsList.FirstOrDefault();
                                 if (profileDetail != null)
                                 {
                                     // The site collection must equal the share folder path exactly
@@ -559,7 +558,7 @@ namespace OneDriveClassifier
                                                                         // serves only as an existence probe, and a "not
                                                                         // found" message means the file is gone. Other probe
                                                                         // errors fall through to the name search.
-                                                                        var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
+                                                                        Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                         Cont.ExecuteQuery();
                                                                     }
                                                                     finally
@@ -729,7 +728,7 @@ namespace OneDriveClassifier
                                                                         String sStoredSite = objODClassification.GetExactSite(tAbsolutePath);
                                                                         sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
-                                                                        var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
+                                                                        Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                         Cont.ExecuteQuery();
                                                                     }
                                                                     finally
@@ -979,8 +978,7 @@ namespace OneDriveClassifier
                                                                             sTagString, sLastModifiedTime, modifiedDetail, bIsReclassification, sComplianceTag))
                                                                         {
                                                                             SuccessDataTable successData = new SuccessDataTable();
-                                                                            String sAbsolutePath = string.Empty;
-                                                                            sAbsolutePath = objODClassifier.GetExactSite(siteUrl);
+                                                                            String sAbsolutePath = objODClassifier.GetExactSite(siteUrl);
                                                                             sAbsolutePath += sFileRelativeUrl;
                                                                             // The last path segment is replaced with the current
                                                                             // item name, so the success record points at the
@@ -1224,7 +1222,7 @@ namespace OneDriveClassifier
                     IEnumerable<IGrouping<string, ODDeclassification>> siteCollectionGroups = pODDeclassificationDetail.ToList()
                                                                 .GroupBy(x => x.SiteCollectionURL);
 
-                    // Use this group by data for furthe process
+                    // Use this group by data for further process
                     foreach (IGrouping<string, ODDeclassification> siteCollectionGroup in siteCollectionGroups)
                     {
 
@@ -1419,7 +1417,7 @@ namespace OneDriveClassifier
                                                                 String sStoredSite = objODClassification.GetExactSite(tAbsolutePath);
                                                                 sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
-                                                                var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
+                                                                Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                 Cont.ExecuteQuery();
                                                             }
                                                             finally
@@ -1513,7 +1511,7 @@ namespace OneDriveClassifier
                                                                     String sStoredSite = objODPathClassification.GetExactSite(tAbsolutePath);
                                                                     sRelativeUrl = tAbsolutePath.Replace(sStoredSite, "");
 
-                                                                    var sFile = Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
+                                                                    Cont.Web.GetFileByServerRelativeUrl(sRelativeUrl);
                                                                     Cont.ExecuteQuery();
                                                                 }
                                                                 finally
@@ -1680,7 +1678,6 @@ namespace OneDriveClassifier
                                                             // "*crm".
                                                             mylstag4 = mylstag4.Substring(mylstag4.IndexOf("*crm"));
                                                             mylstag4 = mylstag4.Replace("</div>", "");
-                                                            String deserializedtag_crm = tagging.GeDDTag(mylstag4);
                                                             String gSharePointTag_CRM = String.Empty;
 
 
@@ -1698,11 +1695,9 @@ namespace OneDriveClassifier
                                                             // The shared "ps" reader deserializes the stored
                                                             // pattern-set XML into PatternSPDDCSet. Line breaks
                                                             // are removed beforehand.
-                                                            var serializer1 = Tagging.PatternSetSerializer;
-                                                            var reader1 = new StringReader(gSharePointTag_PS);
-                                                            using (reader1)
+                                                            using (var reader1 = new StringReader(gSharePointTag_PS))
                                                             {
-                                                                patternSet = (PatternSPDDCSet)serializer1.Deserialize(reader1);
+                                                                patternSet = (PatternSPDDCSet)Tagging.PatternSetSerializer.Deserialize(reader1);
                                                                 // The filtered list starts as a copy of all
                                                                 // patterns. The loop iterates over a second copy so
                                                                 // that items can be removed from the first.

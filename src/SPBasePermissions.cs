@@ -10,7 +10,7 @@ namespace OneDriveClassifier
         /// </summary>
         public object Clone()
         {
-            return (SPBasePermissions)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
     }
 }

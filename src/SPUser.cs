@@ -16,7 +16,7 @@ namespace OneDriveClassifier
         /// </summary>
         public object Clone()
         {
-            return (SPUser)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
     }
 }
