@@ -1194,9 +1194,7 @@ namespace OneDriveClassifier
             }
             catch (Exception e)
             {
-                // The log file name in this catch differs from the one used elsewhere, so these
-                // errors are written to a separate file.
-                WriteErrorLog("ODReclassificaiton", "Error " + e.Message.ToString());
+                WriteErrorLog("ODReclassification", "Error " + e.Message.ToString());
             }
             WriteErrorLog("ODReclassification", "Function Exit");
 

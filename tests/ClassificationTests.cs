@@ -102,6 +102,19 @@ namespace OneDriveClassifier.Tests
         }
 
         [Fact]
+        public void Reclassify_TracesABatchWithANonNumericProfileIdInItsOwnLog()
+        {
+            string logs = Path.Combine(Library, "Logs", "ODLog");
+            Directory.CreateDirectory(logs);
+            var batch = Sites.Example<List<ODDeclassification>>("declassify.xml");
+            batch[0].ProfileId = "seven";
+            Reclassify(batch, profile);
+
+            Assert.Contains("Error Input string was not in a correct format.", File.ReadAllText(Path.Combine(logs, "ODReclassification.txt")));
+            Assert.Null(sites.Value(Alice, 1, "LSTag1"));
+        }
+
+        [Fact]
         public void Declassify_RemovesTheBatchTypeAndKeepsTheOthersWithTheirOwnValues()
         {
             Reclassify(Sites.Example<List<ODDeclassification>>("reclassify.xml"), profile);
