@@ -297,7 +297,7 @@ namespace OneDriveClassifier
             {
                 // SQL failures are written only to the ODSQL log file. The caller is not told the
                 // command failed.
-                WriteErrorLog("ODSQL", "Error " + e.Message.ToString());
+                WriteErrorLog("ODSQL", "Error " + e.Message);
             }
         }
         public void logError(int nProfileId, String CentralAdminURL, String ClassifierType, String AbsolutePath,
@@ -332,7 +332,7 @@ namespace OneDriveClassifier
             }
             catch (Exception e)
             {
-                WriteErrorLog("ODSQL", "Error " + e.Message.ToString());
+                WriteErrorLog("ODSQL", "Error " + e.Message);
             }
         }
         #endregion
@@ -1060,7 +1060,7 @@ namespace OneDriveClassifier
                                                     }
                                                     catch (Exception taggingException)
                                                     {
-                                                        WriteErrorLog("ODReclassification", "Error " + taggingException.Message.ToString());
+                                                        WriteErrorLog("ODReclassification", "Error " + taggingException.Message);
                                                         // The database row is deleted only for an "Item does
                                                         // not exist" message. Every exception still writes
                                                         // an error row.
@@ -1152,7 +1152,7 @@ namespace OneDriveClassifier
                                     else
                                     {
                                         logError(nProfileId, CentralAdminURL, "RCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
-                                        tListName, "", "", "Could not reclassify: " + siteCollectionEx.Message.ToString(), "Low");
+                                        tListName, "", "", "Could not reclassify: " + siteCollectionEx.Message, "Low");
                                     }
                                 }
                             }
@@ -1185,7 +1185,7 @@ namespace OneDriveClassifier
                                 else
                                 {
                                     logError(nProfileId, CentralAdminURL, "RCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
-                                    tListName, "", "", "Could not reclassify: " + ProfileMatchException.Message.ToString(), "Low");
+                                    tListName, "", "", "Could not reclassify: " + ProfileMatchException.Message, "Low");
                                 }
                             }
                         }
@@ -1194,7 +1194,7 @@ namespace OneDriveClassifier
             }
             catch (Exception e)
             {
-                WriteErrorLog("ODReclassification", "Error " + e.Message.ToString());
+                WriteErrorLog("ODReclassification", "Error " + e.Message);
             }
             WriteErrorLog("ODReclassification", "Function Exit");
 
@@ -1899,7 +1899,7 @@ namespace OneDriveClassifier
                                             }
                                             catch (Exception x)
                                             {
-                                                WriteErrorLog("ODDeclassification", "Error " + x.Message.ToString());
+                                                WriteErrorLog("ODDeclassification", "Error " + x.Message);
                                                 // As in reclassification, only "Item does not exist"
                                                 // removes the row. Any other error leaves it in
                                                 // place for a later run.
@@ -1909,7 +1909,7 @@ namespace OneDriveClassifier
                                                     ExecuteCommand(sqlCommand, new SqlParameter("@AbsolutePath", tAbsolutePath));
                                                 }
                                                 logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
-                                                        tListName, "", "", "Could not declassify: " + x.Message.ToString(), "Low");
+                                                        tListName, "", "", "Could not declassify: " + x.Message, "Low");
                                             }
                                         }
                                     }
@@ -1978,7 +1978,7 @@ namespace OneDriveClassifier
                                     else
                                     {
                                         logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
-                                        tListName, "", "", "Could not declassify: " + siteCollectionEx.Message.ToString(), "Low");
+                                        tListName, "", "", "Could not declassify: " + siteCollectionEx.Message, "Low");
                                     }
                                 }
                             }
@@ -2014,7 +2014,7 @@ namespace OneDriveClassifier
                                 else
                                 {
                                     logError(nProfileId, CentralAdminURL, "DCOD", tAbsolutePath, tListItemName, tListItemId, siteUrl, tWebURL,
-                                    tListName, "", "", "Could not declassify: " + e.Message.ToString(), "Low");
+                                    tListName, "", "", "Could not declassify: " + e.Message, "Low");
                                 }
                             }
                         }

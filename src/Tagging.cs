@@ -135,7 +135,7 @@ namespace OneDriveClassifier
             }
             catch (Exception ex)
             {
-                WriteErrorLog("Error in SetTaxonomy Field on List : " + strfileName + ". Error: " + ex.Message.ToString());
+                WriteErrorLog("Error in SetTaxonomy Field on List : " + strfileName + ". Error: " + ex.Message);
                 GC.Collect();
                 return false;
             }
@@ -210,7 +210,7 @@ namespace OneDriveClassifier
                         }
                         else
                         {
-                            return "Failed:" + wexp.Message.ToString();
+                            return "Failed:" + wexp.Message;
                         }
                     }
                 }
@@ -218,7 +218,7 @@ namespace OneDriveClassifier
             }
             catch (Exception exOuter)
             {
-                return "Failed: Outer Exception, " + exOuter.Message.ToString();
+                return "Failed: Outer Exception, " + exOuter.Message;
             }
         }
 
@@ -359,7 +359,7 @@ namespace OneDriveClassifier
                     }
                     catch (Exception ex)
                     {
-                        ErrorString = "Failed to Add column " + sTagFiledNames[0] + " Exception: " + ex.Message.ToString();
+                        ErrorString = "Failed to Add column " + sTagFiledNames[0] + " Exception: " + ex.Message;
                         GC.Collect();
                         return false;
                     }
@@ -388,7 +388,7 @@ namespace OneDriveClassifier
                     }
                     catch (Exception ex)
                     {
-                        ErrorString = "Failed to Add column " + sTagFiledNames[1] + " Exception: " + ex.Message.ToString();
+                        ErrorString = "Failed to Add column " + sTagFiledNames[1] + " Exception: " + ex.Message;
                         GC.Collect();
                         return false;
                     }
@@ -417,7 +417,7 @@ namespace OneDriveClassifier
                     }
                     catch (Exception ex)
                     {
-                        ErrorString = "Failed to Add column " + sTagFiledNames[2] + " Exception: " + ex.Message.ToString();
+                        ErrorString = "Failed to Add column " + sTagFiledNames[2] + " Exception: " + ex.Message;
                         GC.Collect();
                         return false;
                     }
@@ -446,7 +446,7 @@ namespace OneDriveClassifier
                     }
                     catch (Exception ex)
                     {
-                        ErrorString = "Failed to Add column " + sTagFiledNames[3] + " Exception: " + ex.Message.ToString();
+                        ErrorString = "Failed to Add column " + sTagFiledNames[3] + " Exception: " + ex.Message;
                         GC.Collect();
                         return false;
                     }
@@ -456,7 +456,7 @@ namespace OneDriveClassifier
             }
             catch (Exception ex)
             {
-                ErrorString = ex.Message.ToString();
+                ErrorString = ex.Message;
                 GC.Collect();
                 return false;
             }
@@ -591,7 +591,7 @@ namespace OneDriveClassifier
 
             catch (Exception ex)
             {
-                ErrorString = ex.Message.ToString();
+                ErrorString = ex.Message;
                 GC.Collect();
                 return false;
             }
